@@ -1,5 +1,4 @@
 using DevExpress.Xpo.DB;
-using DevExpress.Xpo.Helpers;
 
 namespace Lanlario.Repository.DataStore {
     public class UpdateSchemaParameters {

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using DevExpress.Xpo;
+using Lanlario.Repository;
+using Xunit;
+
+namespace LanlarioTests {
+    public class FileTests {
+        static readonly string store = "XpoProvider=InMemoryDataStore;Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+        static Session NewSession() => new Session(XpoDefault.GetConnectionProvider(store));
+        static byte[] Bytes(int length) {
+            var bytes = new byte[length];
+            new Random(length).NextBytes(bytes);
+            return bytes;
+        }
+
+        [Fact]
+        public void SimpleFileKeepsAFileInOneRecord() {
+            byte[] bytes = Bytes(5000);
+            Session session = NewSession();
+            var file = new SimpleFile(session);
+            file.LoadFromStream("a.bin", new MemoryStream(bytes));
+            session.CommitChanges();
+
+            var loaded = NewSession().GetObjectByKey(typeof(SimpleFile), file.Oid) as SimpleFile;
+            Assert.Equal(("a.bin", 5000), (loaded.FileName, loaded.Size));
+            var output = new MemoryStream();
+            loaded.SaveToStream(output);
+            Assert.Equal(bytes, output.ToArray());
+            loaded.Clear();
+            Assert.Equal((null, 0, ""), (loaded.Content, loaded.Size, loaded.FileName));
+        }
+
+        [Fact]
+        public void MultiPartFileSplitsAndJoinsByIndex() {
+            byte[] bytes = Bytes(2500000);
+            Session session = NewSession();
+            var file = new MultiPartFile(session) { MegaByteSize = 1 };
+            file.LoadFromStream("NAME", new MemoryStream(bytes));
+            var parts = file.FileParts.OrderBy(p => p.Index).ToList();
+            Assert.Equal(new[] { 1024000, 1024000, 452000 }, parts.Select(p => p.Size));
+            Assert.Equal(new[] { "NAME - 0", "NAME - 1", "NAME - 2" }, parts.Select(p => p.FileName));
+            session.CommitChanges();
+
+            Session reader = NewSession();
+            var loaded = (MultiPartFile)reader.GetObjectByKey(typeof(MultiPartFile), file.Oid);
+            var output = new MemoryStream();
+            loaded.SaveToStream(output);
+            Assert.Equal(bytes, output.ToArray());
+
+            loaded.LoadFromStream("NEW", new MemoryStream(Bytes(10)));
+            reader.CommitChanges();
+            Assert.Equal(new[] { "NEW - 0" }, NewSession().GetObjects(typeof(FilePart), null).Cast<FilePart>().Select(p => p.FileName));
+        }
+    }
+}
