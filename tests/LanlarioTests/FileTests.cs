@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LanlarioTests {
     public class FileTests {
-        static readonly string store = "XpoProvider=InMemoryDataStore;Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+        static readonly string store = "XpoProvider=InMemoryDataStore;Data Source=" + RemoteTests.TempFile(".xml");
         static Session NewSession() => new Session(XpoDefault.GetConnectionProvider(store));
         static byte[] Bytes(int length) {
             var bytes = new byte[length];

@@ -9,10 +9,11 @@ using Xunit;
 
 namespace LanlarioTests {
     public class RemoteTests {
-        /// <summary>Starts the repository server stand-in on a free loopback port with a new data file.</summary>
-        public static RepositoryServer StartServer(out string url) {
+        public static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+        /// <summary>Starts the repository server stand-in on a free loopback port.</summary>
+        public static RepositoryServer StartServer(string file, out string url) {
             url = $"http://localhost:{FreePort()}/";
-            var server = new RepositoryServer(url, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
+            var server = new RepositoryServer(url, file);
             server.Start();
             return server;
         }
@@ -24,7 +25,7 @@ namespace LanlarioTests {
             return port;
         }
         public static string ZipFile(int length) {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+            string file = TempFile(".zip");
             var bytes = new byte[length];
             new Random(length).NextBytes(bytes);
             File.WriteAllBytes(file, bytes);
@@ -33,7 +34,7 @@ namespace LanlarioTests {
 
         [Fact]
         public void PublishedReleaseIsReadBackOverHttp() {
-            using (StartServer(out string url)) {
+            using (StartServer(TempFile(".xml"), out string url)) {
                 string zip = ZipFile(300000);
                 PublishRelease.Program.Main(new[] { url + "DataStore", zip, "Framework", "1.2", "preview" });
 

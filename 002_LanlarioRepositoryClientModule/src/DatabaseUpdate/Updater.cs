@@ -5,7 +5,6 @@ using DevExpress.Xpo;
 using Lanlario.Repository.Client.Module.BusinessObjects;
 using DevExpress.Data.Filtering;
 using Lanlario.Repository.Client.Module.Controllers;
-using DevExpress.Persistent.Base.General;
 using DevExpress.ExpressApp.SystemModule;
 using DevExpress.Persistent.Base;
 using DevExpress.Persistent.Base.Tracing;
