@@ -171,8 +171,15 @@ namespace DevExpress.ExpressApp {
         public int Duration { get; set; }
         public string Message { get; set; }
         public InformationType Type { get; set; }
-        public (InformationPosition Position, int) Web;
-        public (string Caption, WinMessageType Type) Win;
+        public WebMessageOptions Web { get; } = new WebMessageOptions();
+        public WinMessageOptions Win { get; } = new WinMessageOptions();
+    }
+    public class WebMessageOptions {
+        public InformationPosition Position { get; set; }
+    }
+    public class WinMessageOptions {
+        public string Caption { get; set; }
+        public WinMessageType Type { get; set; }
     }
     public class ShowViewStrategy {
         readonly XafApplication application;
