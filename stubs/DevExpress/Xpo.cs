@@ -135,7 +135,7 @@ namespace DevExpress.Xpo {
             var statement = new SelectStatement { Table = info.TableName, Columns = members.Select(m => m.Name).Append(XPClassInfo.ObjectTypeColumn).ToList(), Column = column, Value = value };
             var result = new List<object>();
             foreach (object[] row in DataStore.SelectData(statement).ResultSet[0].Rows) {
-                Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType((string)row[members.Count])).First(t => t != null);
+                Type type = Type.GetType((string)row[members.Count], true);
                 if (!info.ClassType.IsAssignableFrom(type)) continue;
                 if (!loaded.TryGetValue((info.TableName, row[0]), out PersistentBase obj) && type != info.ClassType)
                     obj = (PersistentBase)GetObjectByKey(type, row[0]);
@@ -199,7 +199,7 @@ namespace DevExpress.Xpo {
             object key = info.KeyMember.GetValue(obj);
             if (key is Guid guid && guid == Guid.Empty) info.KeyMember.SetValue(obj, key = Guid.NewGuid());
             var members = info.Members.Where(m => m != info.KeyMember && (!m.IsDelayed || obj.Delayed.ContainsKey(m.Name))).ToList();
-            var statement = new ModificationStatement { Kind = ModificationKind.Insert, Table = info.TableName, Key = key is 0 ? null : key, ObjectType = obj.GetType().FullName, Columns = members.Select(m => m.Name).ToList(), Values = members.Select(m => m.GetStoredValue(obj)).ToArray() };
+            var statement = new ModificationStatement { Kind = ModificationKind.Insert, Table = info.TableName, Key = key is 0 ? null : key, ObjectType = obj.GetType().AssemblyQualifiedName, Columns = members.Select(m => m.Name).ToList(), Values = members.Select(m => m.GetStoredValue(obj)).ToArray() };
             object identity = DataStore.ModifyData(statement).Identities[0];
             if (key is 0) {
                 IsObjectsLoading = true;
