@@ -99,7 +99,7 @@ namespace DevExpress.Xpo {
             this.owner = owner;
             reference = owner.Session.Dictionary.GetClassInfo(typeof(T)).Members.First(m => m.AssociationName == associationName);
         }
-        List<T> Items => owner.Session.GetObjects(typeof(T), null).Where(o => reference.GetValue(o) == owner).Cast<T>().ToList();
+        List<T> Items => owner.Session.GetObjects(typeof(T), null, reference.Name, owner.Session.Dictionary.GetClassInfo(owner.GetType()).KeyMember.GetValue(owner)).Where(o => reference.GetValue(o) == owner).Cast<T>().ToList();
         public int Count => Items.Count;
         public void Add(T item) => reference.SetValue(item, owner);
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
@@ -123,9 +123,10 @@ namespace DevExpress.Xpo {
         }
 
         public T FindObject<T>(CriteriaOperator criteria) => GetObjects(typeof(T), criteria).Cast<T>().FirstOrDefault();
-        public List<object> GetObjects(Type type, CriteriaOperator criteria) {
+        /// <summary>The objects of a type that fit the criteria, those whose column holds value if one is named.</summary>
+        public List<object> GetObjects(Type type, CriteriaOperator criteria, string column = null, object value = null) {
             XPClassInfo info = Dictionary.GetClassInfo(type);
-            IEnumerable<object> all = info.IsPersistent ? Load(info, null, null) : Enumerable.Empty<object>();
+            IEnumerable<object> all = info.IsPersistent ? Load(info, column, value) : Enumerable.Empty<object>();
             return all.Concat(Created.Where(type.IsInstanceOfType)).Where(o => !deleted.Contains(o) && (ReferenceEquals(criteria, null) || criteria.Fit(o))).ToList();
         }
         public object GetObjectByKey(Type type, object key) => Load(Dictionary.GetClassInfo(type), "Oid", key).FirstOrDefault();
