@@ -178,8 +178,7 @@ namespace DevExpress.Xpo {
                 XPClassInfo info = Dictionary.GetClassInfo(obj.GetType());
                 if (!info.IsPersistent) continue;
                 UpdateSchema(info);
-                var members = info.Members.Where(m => m != info.KeyMember && (!m.IsDelayed || obj.Delayed.ContainsKey(m.Name))).ToList();
-                statements.Add(new ModificationStatement { Kind = ModificationKind.Update, Table = info.TableName, Key = info.KeyMember.GetValue(obj), Columns = members.Select(m => m.Name).ToList(), Values = members.Select(m => m.GetStoredValue(obj)).ToArray() });
+                statements.Add(Statement(ModificationKind.Update, info, obj, info.KeyMember.GetValue(obj)));
             }
             foreach (PersistentBase obj in deleted) {
                 XPClassInfo info = Dictionary.GetClassInfo(obj.GetType());
@@ -199,8 +198,8 @@ namespace DevExpress.Xpo {
             UpdateSchema(info);
             object key = info.KeyMember.GetValue(obj);
             if (key is Guid guid && guid == Guid.Empty) info.KeyMember.SetValue(obj, key = Guid.NewGuid());
-            var members = info.Members.Where(m => m != info.KeyMember && (!m.IsDelayed || obj.Delayed.ContainsKey(m.Name))).ToList();
-            var statement = new ModificationStatement { Kind = ModificationKind.Insert, Table = info.TableName, Key = key is 0 ? null : key, ObjectType = obj.GetType().AssemblyQualifiedName, Columns = members.Select(m => m.Name).ToList(), Values = members.Select(m => m.GetStoredValue(obj)).ToArray() };
+            ModificationStatement statement = Statement(ModificationKind.Insert, info, obj, key is 0 ? null : key);
+            statement.ObjectType = obj.GetType().AssemblyQualifiedName;
             object identity = DataStore.ModifyData(statement).Identities[0];
             if (key is 0) {
                 IsObjectsLoading = true;
@@ -209,6 +208,11 @@ namespace DevExpress.Xpo {
             }
             loaded[(info.TableName, key)] = obj;
             Changed.Remove(obj);
+        }
+        /// <summary>An insert or update of the object's columns but its key, leaving out delayed values never loaded or set.</summary>
+        static ModificationStatement Statement(ModificationKind kind, XPClassInfo info, PersistentBase obj, object key) {
+            var members = info.Members.Where(m => m != info.KeyMember && (!m.IsDelayed || obj.Delayed.ContainsKey(m.Name))).ToList();
+            return new ModificationStatement { Kind = kind, Table = info.TableName, Key = key, Columns = members.Select(m => m.Name).ToList(), Values = members.Select(m => m.GetStoredValue(obj)).ToArray() };
         }
         void UpdateSchema(XPClassInfo info) {
             if (schemaUpdated.Add(info.TableName)) DataStore.UpdateSchema(false, info.Table);
