@@ -57,7 +57,7 @@ namespace Lanlario.Repository {
             FileName = fileName;
             byte[] buffer = new byte[stream.Length];
             Size = buffer.Length;
-            stream.Read(buffer, 0, buffer.Length);
+            stream.ReadExactly(buffer, 0, buffer.Length);
             // MegaByteSize must be above zero, or startIndex never advances.
             var chunks = SplitArray(buffer, MegaByteSize * MegaByte);
             int stackCounter = 0;

@@ -39,7 +39,7 @@ namespace Lanlario.Repository {
             Guard.ArgumentNotNull(stream, nameof(stream));
             this.FileName = fileName;
             byte[] buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
+            stream.ReadExactly(buffer, 0, buffer.Length);
             this.Content = buffer;
         }
 

@@ -14,13 +14,19 @@ namespace LanlarioTests {
             new Random(length).NextBytes(bytes);
             return bytes;
         }
+        /// <summary>Gives at most 1,000 bytes a read, as a network stream may.</summary>
+        class SlowStream : MemoryStream {
+            public SlowStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+            public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1000)]);
+        }
 
         [Fact]
         public void SimpleFileKeepsAFileInOneRecord() {
             byte[] bytes = Bytes(5000);
             Session session = NewSession();
             var file = new SimpleFile(session);
-            file.LoadFromStream("a.bin", new MemoryStream(bytes));
+            file.LoadFromStream("a.bin", new SlowStream(bytes));
             session.CommitChanges();
 
             var loaded = NewSession().GetObjectByKey(typeof(SimpleFile), file.Oid) as SimpleFile;
@@ -37,7 +43,7 @@ namespace LanlarioTests {
             byte[] bytes = Bytes(2500000);
             Session session = NewSession();
             var file = new MultiPartFile(session) { MegaByteSize = 1 };
-            file.LoadFromStream("NAME", new MemoryStream(bytes));
+            file.LoadFromStream("NAME", new SlowStream(bytes));
             var parts = file.FileParts.OrderBy(p => p.Index).ToList();
             Assert.Equal(new[] { 1024000, 1024000, 452000 }, parts.Select(p => p.Size));
             Assert.Equal(new[] { "NAME - 0", "NAME - 1", "NAME - 2" }, parts.Select(p => p.FileName));

@@ -323,7 +323,7 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 			foreach (var item in Extensions)
 			{
 				Tracer.LogValue("extension", item);
-				var vs = VisualStudios.OrderByDescending(visualStudio => visualStudio.Name)
+				var vs = VisualStudios.Where(visualStudio => visualStudio.IsVsixInstallerPresent).OrderByDescending(visualStudio => visualStudio.Name)
 					.FirstOrDefault();
 				if (vs != null)
 				{
