@@ -191,7 +191,7 @@ namespace DevExpress.ExpressApp {
         }
     }
 
-    public interface IObjectSpace {
+    public interface IObjectSpace : IDisposable {
         T CreateObject<T>();
         T FindObject<T>(CriteriaOperator criteria);
         int GetObjectsCount(Type objectType, CriteriaOperator criteria);
@@ -252,6 +252,8 @@ namespace DevExpress.ExpressApp.Xpo {
         public IList CreateCollection(Type objectType) => Session.GetObjects(objectType, null);
         public void CommitChanges() => Session.CommitChanges();
         public bool IsModified => Session.IsModified;
+        /// <summary>The session holds no connection, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 }
 

@@ -35,7 +35,7 @@ namespace Lanlario.Repository.Client.Module.Controllers
 
         private void DetectVisualStudio_Execute(object sender, SimpleActionExecuteEventArgs e)
         {
-            IObjectSpace objectSpace = Application.CreateObjectSpace();
+            using IObjectSpace objectSpace = Application.CreateObjectSpace();
             // Only installations under the 32-bit Program Files folder are scanned. If that folder
             // is missing, GetDirectories throws and nothing is saved.
             string visualStudioFolder = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMFILES(X86)%"), "Microsoft Visual Studio");

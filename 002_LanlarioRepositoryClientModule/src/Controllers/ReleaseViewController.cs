@@ -107,6 +107,7 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 				}
 				else
 				{
+					SignUpObjectSpace.Dispose();
 					ShowSplash("Downloading files", "this can take several minutes");
 					var release = View.CurrentObject as Release;
 					var basePath = AppDomain.CurrentDomain.BaseDirectory;
@@ -233,7 +234,7 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 			var NuGetItems = Directory.GetFiles(ReleaseNuGetPath);
 			Tracer.LogValue(nameof(ReleaseNuGetPath), ReleaseNuGetPath);
 			foreach (var nugetFile in NuGetItems) {
-				Process p = new Process();
+				using Process p = new Process();
 				p.StartInfo.FileName = "nuget.exe";
 				var args = "add \"" + nugetFile + "\" -source \"" + RepositoryPath + "\"";
 				Tracer.LogValue("Registering NuGets arguments", args);
@@ -242,6 +243,8 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 				p.StartInfo.UseShellExecute = false;
 				p.StartInfo.CreateNoWindow = true;
 				p.Start();
+				p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
 			}
 			
 			var NuGetConfigFile = Path.Combine(APPDATA_PATH, "NuGet\\NuGet.Config");
@@ -254,6 +257,7 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 				doc.LoadXmlFile(NuGetConfigFile);
 				var packageSourceParent = doc.FindChild("packageSources");
 				Tracer.LogValue("is packageSources null", packageSourceParent == null);
+				packageSourceParent ??= doc.NewChild("packageSources", "");
 				const string NugetName = "LanlarioRepository";
 				Tracer.LogValue("Adding lanlario repository", NugetName);
 				if (packageSourceParent.GetChildWithAttr("add", "key", NugetName) == null) {
@@ -289,6 +293,9 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 						break;
 					case "web":
 						TemplateTypeFolder = "Visual Web Developer";
+						break;
+					default:
+						TemplateTypeFolder = "";
 						break;
 				}
 				Tracer.LogValue("TemplateTypeFolder", TemplateTypeFolder);
