@@ -60,14 +60,14 @@ namespace Lanlario.Repository {
             stream.ReadExactly(buffer, 0, buffer.Length);
             // MegaByteSize must be above zero, or startIndex never advances.
             var chunks = SplitArray(buffer, MegaByteSize * MegaByte);
-            int stackCounter = 0;
+            int partIndex = 0;
             foreach(var chunk in chunks) {
-                FilePart filePart = new FilePart(Session) { Index = stackCounter };
+                FilePart filePart = new FilePart(Session) { Index = partIndex };
                 filePart.Content = chunk;
                 // Gives part names such as "setup.zip - 0".
-                filePart.FileName = string.Format("{0} - {1}",fileName, stackCounter);
+                filePart.FileName = string.Format("{0} - {1}",fileName, partIndex);
                 this.FileParts.Add(filePart);
-                stackCounter++;
+                partIndex++;
             }
         }
         [Size(100)]

@@ -73,22 +73,22 @@ namespace Lanlario.Repository.Client.Module
 
             // Builds the criterion "IsVsixInstallerPresent = False" as a string, because the
             // appearance attribute takes its criteria as text.
-            string criteriaChocoPreview = new BinaryOperator(nameof(VisualStudio.IsVsixInstallerPresent), false).ToString();
+            string criteriaVsixInstallerMissing = new BinaryOperator(nameof(VisualStudio.IsVsixInstallerPresent), false).ToString();
             // Highlights every item of a VisualStudio record in yellow when no extension installer
             // was found for it.
-            visualStudioInfo.AddAttribute(new AppearanceAttribute("Visual Studio Missing vsix installer", criteriaChocoPreview) { BackColor = "Yellow", TargetItems = "*" });
+            visualStudioInfo.AddAttribute(new AppearanceAttribute("Visual Studio Missing vsix installer", criteriaVsixInstallerMissing) { BackColor = "Yellow", TargetItems = "*" });
         }
 
-        private static AppearanceAttribute DisableAllViewItems(string releaseDisable)
+        private static AppearanceAttribute DisableAllViewItems(string id)
         {
-            return new AppearanceAttribute(releaseDisable) { TargetItems = "*", Enabled = false };
+            return new AppearanceAttribute(id) { TargetItems = "*", Enabled = false };
         }
 
-        private static AppearanceAttribute DisableNewAndDelete(string Id)
+        private static AppearanceAttribute DisableNewAndDelete(string id)
         {
             // Targets only the New and Delete actions, so existing records can still be opened but
             // not created or removed.
-            return new AppearanceAttribute(Id) { TargetItems = "New;Delete", AppearanceItemType = "Action", Enabled = false };
+            return new AppearanceAttribute(id) { TargetItems = "New;Delete", AppearanceItemType = "Action", Enabled = false };
         }
 
         private void Application_CreateCustomObjectSpaceProvider(object sender, CreateCustomObjectSpaceProviderEventArgs e)

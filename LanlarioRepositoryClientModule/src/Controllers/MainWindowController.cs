@@ -91,11 +91,11 @@ namespace Lanlario.Repository.Client.Module.Controllers
             Application.ShowViewStrategy.ShowMessage(message);
         }
 
-        private void ShowMessage(string thebuildiscompleted, int Duration, WinMessageType WinType, InformationType informationType)
+        private void ShowMessage(string messageText, int Duration, WinMessageType WinType, InformationType informationType)
         {
             MessageOptions message = new MessageOptions();
             message.Duration = Duration;
-            message.Message = String.Format(thebuildiscompleted);
+            message.Message = String.Format(messageText);
             message.Type = informationType;
             message.Web.Position = InformationPosition.Top;
             message.Win.Caption = "Lanlario";

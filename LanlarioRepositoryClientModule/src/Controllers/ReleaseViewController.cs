@@ -121,14 +121,14 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 						Directory.Delete(ReleasePath, true);
 
 					//Visual Sutio and Data
-					var vss = View.ObjectSpace.CreateCollection(typeof(VisualStudio)).Cast<VisualStudio>();
-					if (vss.Count() == 0)
+					var visualStudios = View.ObjectSpace.CreateCollection(typeof(VisualStudio)).Cast<VisualStudio>();
+					if (visualStudios.Count() == 0)
 					{
 						ShowSplash("Visual Studio", "Detecting instances");
 						var mainController = Frame.GetController<MainWindowController>();
 						if (mainController != null)
 							mainController.DetectVisualStudio.DoExecute();
-						vss = View.ObjectSpace.CreateCollection(typeof(VisualStudio)).Cast<VisualStudio>();
+						visualStudios = View.ObjectSpace.CreateCollection(typeof(VisualStudio)).Cast<VisualStudio>();
 					}
 
 					var TemporaryPath = Path.GetRandomFileName();
@@ -151,10 +151,10 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 					ShowSplash("Registry", "Updating paths");
 					WriteToWindowsRegistry(release.Version, ModelBuilderPath, ReleasePath, LibPath);
 					ShowSplash("Visual Studio", "Installing templates");
-					InstallTemplate(vss, Directory.GetFiles(ReleaseTemplatesPath, "*.zip").ToList());
+					InstallTemplate(visualStudios, Directory.GetFiles(ReleaseTemplatesPath, "*.zip").ToList());
 					ShowSplash("Visual Studio", "Installing extensions");
 					if (!Debugger.IsAttached)
-						InstallVisualStudioExtensionWindows(vss, Directory.GetFiles(ReleaseExtensionsPath, "*.vsix").ToList());
+						InstallVisualStudioExtensionWindows(visualStudios, Directory.GetFiles(ReleaseExtensionsPath, "*.vsix").ToList());
 					FinishMessage();
 					RegisterNugetsInRepository(ReleaseNuGetPath, LanlarioRepositoryPath);
 					ShowMessage("Setup is done", 10000, WinMessageType.Flyout, InformationType.Success);
@@ -215,10 +215,10 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 					response.StatusCode, response.StatusDescription));
 			}
 		}
-		public virtual void ShowMessage(string thebuildiscompleted, int Duration, WinMessageType WinType, InformationType informationType) {
+		public virtual void ShowMessage(string messageText, int Duration, WinMessageType WinType, InformationType informationType) {
 			MessageOptions message = new MessageOptions();
 			message.Duration = Duration;
-			message.Message = string.Format($"{thebuildiscompleted}");
+			message.Message = string.Format($"{messageText}");
 			message.Type = informationType;
 			message.Web.Position = InformationPosition.Top;
 			message.Win.Caption = "Lanlario";
@@ -300,10 +300,10 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 				}
 				Tracer.LogValue("TemplateTypeFolder", TemplateTypeFolder);
 				Tracer.LogValue("VisualStudios installed", VisualStudios?.Count());
-				foreach (var item1 in VisualStudios)
+				foreach (var visualStudio in VisualStudios)
 				{
-					var TemplateInstallationFolder = Path.Combine(item1.ProjectTemplateFolder, TemplateTypeFolder, InstallationFolder);
-					Tracer.LogValue("Visual studio " + item1.Name + " InstallationFolder", TemplateInstallationFolder);
+					var TemplateInstallationFolder = Path.Combine(visualStudio.ProjectTemplateFolder, TemplateTypeFolder, InstallationFolder);
+					Tracer.LogValue("Visual studio " + visualStudio.Name + " InstallationFolder", TemplateInstallationFolder);
 					MessageOptions message = new MessageOptions();
 					message.Duration = 2000;
 					var targetTemplatePath = Path.Combine(TemplateInstallationFolder, TemplateFileName);
@@ -315,7 +315,7 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 					File.Copy(item, targetTemplatePath, true);
 					Tracer.LogValue("TargetTemplatePath", targetTemplatePath);
 					Process p = new Process();
-					p.StartInfo.FileName = item1.Path;
+					p.StartInfo.FileName = visualStudio.Path;
 					p.StartInfo.Arguments = @"/installvstemplates";
 					p.StartInfo.RedirectStandardOutput = true;
 					p.StartInfo.UseShellExecute = false;

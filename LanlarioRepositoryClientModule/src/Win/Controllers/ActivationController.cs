@@ -63,10 +63,10 @@ namespace Lanlario.Repository.Client.Module.Win.Controllers {
 		protected override void OnDeactivated() {
 			base.OnDeactivated();
 		}
-		private void ShowMessage(string thebuildiscompleted, int Duration, WinMessageType WinType, InformationType informationType) {
+		private void ShowMessage(string messageText, int Duration, WinMessageType WinType, InformationType informationType) {
 			MessageOptions message = new MessageOptions();
 			message.Duration = Duration;
-			message.Message = string.Format($"{thebuildiscompleted}");
+			message.Message = string.Format($"{messageText}");
 			message.Type = informationType;
 			message.Web.Position = InformationPosition.Top;
 			message.Win.Caption = "Lanlario";
