@@ -83,7 +83,7 @@ namespace Lanlario.Repository.Client.Module.Controllers
             }
             MessageOptions message = new MessageOptions();
             message.Duration = 5000;
-            message.Message = String.Format("The detection of visual studio is completed!");
+            message.Message = "The detection of visual studio is completed!";
             message.Type = InformationType.Success;
             message.Web.Position = InformationPosition.Top;
             message.Win.Caption = "Success";

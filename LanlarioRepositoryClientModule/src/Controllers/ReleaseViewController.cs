@@ -304,8 +304,6 @@ namespace Lanlario.Repository.Client.Module.Controllers {
 				{
 					var TemplateInstallationFolder = Path.Combine(visualStudio.ProjectTemplateFolder, TemplateTypeFolder, InstallationFolder);
 					Tracer.LogValue("Visual studio " + visualStudio.Name + " InstallationFolder", TemplateInstallationFolder);
-					MessageOptions message = new MessageOptions();
-					message.Duration = 2000;
 					var targetTemplatePath = Path.Combine(TemplateInstallationFolder, TemplateFileName);
 					if (!System.IO.Directory.Exists(TemplateInstallationFolder))
 					{
