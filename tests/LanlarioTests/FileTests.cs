@@ -45,7 +45,7 @@ namespace LanlarioTests {
             var file = new MultiPartFile(session) { MegaByteSize = 1 };
             file.LoadFromStream("NAME", new SlowStream(bytes));
             var parts = file.FileParts.OrderBy(p => p.Index).ToList();
-            Assert.Equal(new[] { 1024000, 1024000, 452000 }, parts.Select(p => p.Size));
+            Assert.Equal(new[] { MultiPartFile.MegaByte, MultiPartFile.MegaByte, 452000 }, parts.Select(p => p.Size));
             Assert.Equal(new[] { "NAME - 0", "NAME - 1", "NAME - 2" }, parts.Select(p => p.FileName));
             session.CommitChanges();
 
