@@ -46,8 +46,8 @@ namespace Lanlario.Repository.Client.Module.Controllers
                 // built as "Documents\\Visual Studio 2019\\Templates".
                 string visualStudioVersion = Path.GetFileNameWithoutExtension(directory);
                 string vsTemplatesFolder = Path.Combine(templatesRoot, "Visual Studio " + visualStudioVersion + "\\Templates");
-                string itemFolders = Path.Combine(vsTemplatesFolder, "ItemTemplates");
-                string projectFolders = Path.Combine(vsTemplatesFolder, "ProjectTemplates");
+                string itemTemplateFolder = Path.Combine(vsTemplatesFolder, "ItemTemplates");
+                string projectTemplateFolder = Path.Combine(vsTemplatesFolder, "ProjectTemplates");
 
                 // Searching all subdirectories can be slow on large installations. The first match
                 // wins when several copies exist.
@@ -64,8 +64,8 @@ namespace Lanlario.Repository.Client.Module.Controllers
                         visualStudio = objectSpace.CreateObject<VisualStudio>();
                     }
                     visualStudio.Path = devenvProgram;
-                    visualStudio.ItemTemplateFolder = itemFolders;
-                    visualStudio.ProjectTemplateFolder = projectFolders;
+                    visualStudio.ItemTemplateFolder = itemTemplateFolder;
+                    visualStudio.ProjectTemplateFolder = projectTemplateFolder;
                     visualStudio.Name = visualStudioVersion;
                     visualStudio.VSIXInstaller = vsixInstaller;
                     // The record is still saved with no installer path. Only the flyout warns the
